@@ -111,16 +111,12 @@ namespace AppServerComBridge
                 }
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
+                // The server may already have applied the delta, so it is not sent again.
                 InicializaServer();
 
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                {
-                    return DBNull.Value;
-                }
-                return result;
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {

@@ -1,3 +1,5 @@
+extern alias Servidor;
+
 namespace AppServerComBridge.Tests
 {
     using System;
@@ -5,9 +7,24 @@ namespace AppServerComBridge.Tests
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
+    using System.Reflection;
     using System.Runtime.InteropServices;
     using System.ServiceModel;
+    using System.Threading;
     using Xunit;
+
+    /// <summary>
+    /// The stand-in, answering AS_ApplyUpdates two seconds after it has applied the delta.
+    /// </summary>
+    public class ServidorLento : AppServer.AppServerService, Servidor::AppServerComBridge.ServiceReference.IAppServerWcfService
+    {
+        public new object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
+        {
+            object lResultado = base.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+            Thread.Sleep(2000);
+            return lResultado;
+        }
+    }
 
     /// <summary>
     /// Each test hosts the stand-in application server on a free loopback port with a fresh
@@ -178,6 +195,20 @@ namespace AppServerComBridge.Tests
             Assert.Contains("NOT NULL", (string)gCliente.AS_ApplyUpdates("PROGRAMAS", Paquete(lDelta), -1, out lErrores, ref gOwner));
             Assert.Equal(1, lErrores);
             Assert.Equal(new object[] { "OTRO" }, Ejecutar("SELECT COD_PROG FROM PROGRAMAS WHERE PATH = 'x'"));
+
+            // A delta that the server applies but answers after the client's timeout is not sent again.
+            gHost.Close();
+            gHost = new ServiceHost(typeof(ServidorLento));
+            gHost.AddServiceEndpoint(typeof(Servidor::AppServerComBridge.ServiceReference.IAppServerWcfService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + gPuerto + "/");
+            gHost.Open();
+            gCliente.Set_Appserver("localhost", gPuerto.ToString());
+            Login();
+            ((IContextChannel)typeof(AppServerComClient).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gCliente)).OperationTimeout = TimeSpan.FromSeconds(1);
+            DataTable lSalida = new DataTable("SALIDAS");
+            lSalida.Columns.Add("USUARIO");
+            lSalida.Rows.Add("admin");
+            Assert.Throws<COMException>(() => gCliente.AS_ApplyUpdates("SALIDAS", Paquete(lSalida), -1, out lErrores, ref gOwner));
+            Assert.Equal(new object[] { 1L }, Ejecutar("SELECT COUNT(*) FROM SALIDAS"));
         }
 
         [Fact]
