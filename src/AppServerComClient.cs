@@ -46,8 +46,8 @@ namespace AppServerComBridge
         /// </summary>
         private void InicializaServer()
         {
-            // Building a new channel replaces com without closing the old one, so the retry that
-            // follows always uses a fresh channel.
+            // Building a new channel replaces com and aborts the old one, so the retry that follows
+            // always uses a fresh channel.
             Set_Appserver(g_valueA, g_valueB);
             // If no ProgramLogin has run yet, g_data_in is null and the cast inside ProgramLogin
             // yields null, so the replayed login sends no data.
@@ -60,14 +60,19 @@ namespace AppServerComBridge
 
         /// <summary>
         /// Stores both values for later reconnects, then opens a channel through the wrapper.
-        /// Calling it again replaces the channel, and the earlier one is not disposed here.
+        /// Calling it again replaces the channel, and the earlier one is aborted here.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
 
+            ServiceReference.IAppServerWcfService lAnterior = com;
             com = new ValreviaDiscovery.ServiceWrapper<AppServerComBridge.ServiceReference.IAppServerWcfService>(valueA, valueB).Channel;
+            if (lAnterior != null)
+            {
+                ((IClientChannel)lAnterior).Abort();
+            }
 
           
         }
