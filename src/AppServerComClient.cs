@@ -354,17 +354,17 @@ namespace AppServerComBridge
             }
             catch (CommunicationException e)
             {
-                // Connection failures do not throw. They return 0 with the exception text in
-                // p_txtError and set p_data_out to the integer 0, not to an array.
+                // Connection failures do not throw. They return 1, as a refused login does, with the
+                // exception text in p_txtError and p_data_out set to the integer 0, not to an array.
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
