@@ -31,8 +31,8 @@ namespace AppServerComBridge
         object g_data_in = null;
         object g_data_out = null;
         string g_Txterror = null;
-        string g_valueA = null;
-        string g_valueB = null;
+        string g_host = null;
+        string g_puerto = null;
 
         public AppServerComClient()
         {
@@ -40,7 +40,7 @@ namespace AppServerComBridge
 
 
         /// <summary>
-        /// Reconnects with the saved endpoint values and logs in again with the saved login data. A
+        /// Reconnects with the saved host and port and logs in again with the saved login data. A
         /// login result of 1 is raised as a COMException carrying the server's error text, so the
         /// retry in the caller never runs.
         /// </summary>
@@ -48,7 +48,7 @@ namespace AppServerComBridge
         {
             // Building a new channel replaces com and aborts the old one, so the retry that follows
             // always uses a fresh channel.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_puerto);
             // If no ProgramLogin has run yet, g_data_in is null and the cast inside ProgramLogin
             // yields null, so the replayed login sends no data.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -59,16 +59,16 @@ namespace AppServerComBridge
 
 
         /// <summary>
-        /// Stores both values for later reconnects, then opens a channel through the wrapper.
+        /// Stores the host and port for later reconnects, then opens a channel through the wrapper.
         /// Calling it again replaces the channel, and the earlier one is aborted here.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStHost, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = pStHost;
+            g_puerto = pStPuerto;
 
             ServiceReference.IAppServerWcfService lAnterior = com;
-            com = new ValreviaDiscovery.ServiceWrapper<AppServerComBridge.ServiceReference.IAppServerWcfService>(valueA, valueB).Channel;
+            com = new ValreviaDiscovery.ServiceWrapper<AppServerComBridge.ServiceReference.IAppServerWcfService>(pStHost, pStPuerto).Channel;
             if (lAnterior != null)
             {
                 ((IClientChannel)lAnterior).Abort();

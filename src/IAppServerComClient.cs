@@ -14,7 +14,7 @@ namespace AppServerComBridge
         /// <summary>
         /// Must be called before any other member, because it creates the service channel.
         /// </summary>
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String pStHost, String pStPuerto);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(Object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
