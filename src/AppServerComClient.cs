@@ -415,8 +415,7 @@ namespace AppServerComBridge
         {
             try
             {
-                DateTime lFecha = com.BuscarFechaServidor();
-                return lFecha;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException e)
             {
@@ -491,8 +490,7 @@ namespace AppServerComBridge
             try
             {
                 Object[] lDataIN = (Object[])pDataIN;
-                int lResultado = com.GenerarRMT(lDataIN);
-                return lResultado;
+                return com.GenerarRMT(lDataIN);
             }
             catch (FaultException e)
             {
