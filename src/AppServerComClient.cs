@@ -142,9 +142,8 @@ namespace AppServerComBridge
                 Params = "";
             }
             object[] tParams;
-            // The DBNull check is redundant after the earlier replacement, but it keeps the cast
-            // limited to real arrays. For example, Params = 5 is sent as { 5 }.
-            if (Params is object[] && !(Params is DBNull))
+            // For example, Params = 5 is sent as { 5 }.
+            if (Params is object[])
             {
                 tParams = (object[])Params;
             }
